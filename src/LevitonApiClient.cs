@@ -11,7 +11,7 @@ namespace LevitonDecoraDriver
     /// </summary>
     public class LevitonApiClient
     {
-        private const string BaseUrl = "https://my.leviton.com/api";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("LEVITON_API_URL") ?? "https://my.leviton.com/api";
 
         private readonly LevitonAuthService _auth;
         private readonly Action<string> _log;

@@ -12,7 +12,7 @@ namespace LevitonDecoraDriver
     /// </summary>
     public class LevitonAuthService
     {
-        private const string BaseUrl     = "https://my.leviton.com/api";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("LEVITON_API_URL") ?? "https://my.leviton.com/api";
         private const string LoginEndpoint = "/Person/login";
 
         /// <summary>

@@ -1,0 +1,11 @@
+namespace LevitonDecoraDriver.Models
+{
+    public enum LevitonDeviceType
+    {
+        Unknown,
+        Switch,
+        Dimmer,
+        Outlet,
+        Fan
+    }
+}

@@ -1,0 +1,8 @@
+namespace LevitonDecoraDriver.Models
+{
+    public enum LevitonPowerState
+    {
+        OFF,
+        ON
+    }
+}
