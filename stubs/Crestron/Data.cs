@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace Crestron.DeviceDrivers.EntityModel.Data
 {
-    public enum DriverEntityValueType { Boolean, Integer, Double, String, Dictionary }
+    public enum DriverEntityValueType { Boolean, Integer, String, Dictionary }
 
     /// <summary>A property or configuration value: bool, long, double, string, range or dictionary.</summary>
     public readonly struct DriverEntityValue
@@ -37,8 +37,6 @@ namespace Crestron.DeviceDrivers.EntityModel.Data
             switch (value)
             {
                 case null: return null;
-                case DriverEntityValue v: return v;
-                case int i: return new DriverEntityValue((long)i);
                 case IDictionary dictionary:
                     return new DriverEntityValue(dictionary.Keys.Cast<object>()
                         .ToDictionary(k => k.ToString(), k => dictionary[k]));
