@@ -78,7 +78,9 @@ namespace LevitonDecoraDriver
         {
             foreach (var device in _api.GetDevices(residenceId))
             {
-                if (string.IsNullOrEmpty(device.Id) || _stopSignal.WaitOne(0))
+                if (_stopSignal.WaitOne(0))
+                    return;
+                if (string.IsNullOrEmpty(device.Id))
                     continue;
 
                 lock (_baselineLock)

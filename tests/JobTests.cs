@@ -73,7 +73,8 @@ public class JobTests(Cloud cloud)
     public void ClearValues_disconnects_and_a_later_ApplyAll_without_credentials_starts_nothing()
     {
         using var driver = new Driver().Connect(("PollingInterval", "1"));
-        Wait.Until(() => cloud.CountRequests("/api/Residences/2001/iotSwitches") > 1, 5, "a poll");
+        var connected = cloud.Requests.Count;
+        Wait.Until(() => cloud.CountRequests("/api/Residences/2001/iotSwitches", connected) > 0, 5, "a poll");
 
         Assert.Null(driver.Configuration.ClearValues(["Username", "Password"]));
         driver.WaitForLog("Leviton: Driver disconnected (non-blocking).");
@@ -292,7 +293,8 @@ public class JobTests(Cloud cloud)
     public void Disposing_the_controller_stops_polling()
     {
         var driver = new Driver().Connect(("PollingInterval", "1"));
-        Wait.Until(() => cloud.CountRequests("/api/Residences/2001/iotSwitches") > 1, 5, "a poll");
+        var connected = cloud.Requests.Count;
+        Wait.Until(() => cloud.CountRequests("/api/Residences/2001/iotSwitches", connected) > 0, 5, "a poll");
 
         driver.Dispose();
         var polls = cloud.CountRequests("/iotSwitches");
