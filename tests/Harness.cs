@@ -50,6 +50,13 @@ public sealed class Cloud : IDisposable
 
     public JsonObject Device(string id) => Server.Update(data => Find(data, id).DeepClone().AsObject());
 
+    /// <summary>The device's power and brightness in the cloud.</summary>
+    public (string?, int) Power(string id)
+    {
+        var device = Device(id);
+        return ((string?)device["power"], (int)device["brightness"]!);
+    }
+
     public void SetDevice(string id, string json) => Server.Update(data =>
     {
         var device = Find(data, id);

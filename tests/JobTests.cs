@@ -94,17 +94,17 @@ public class JobTests(Cloud cloud)
 
         driver.Run(Dimmer, "lightDimmer:setLevel", "0.42");
         Assert.Equal("0.4", driver.Value(Dimmer, "lightDimmer:level"));
-        Assert.Equal(("ON", 40), Power(cloud, "7001"));
+        Assert.Equal(("ON", 40), cloud.Power("7001"));
         driver.Run(Dimmer, "lightDimmer:raise");
-        Assert.Equal(("ON", 45), Power(cloud, "7001"));
+        Assert.Equal(("ON", 45), cloud.Power("7001"));
         driver.Run(Dimmer, "lightDimmer:lower");
         driver.Run(Dimmer, "lightDimmer:lower");
-        Assert.Equal(("ON", 35), Power(cloud, "7001"));
+        Assert.Equal(("ON", 35), cloud.Power("7001"));
         driver.Run(Dimmer, "light:off");
-        Assert.Equal(("OFF", 35), Power(cloud, "7001"));
+        Assert.Equal(("OFF", 35), cloud.Power("7001"));
         Assert.Equal("false", driver.Value(Dimmer, "light:isOn"));
         driver.Run(Dimmer, "light:on");
-        Assert.Equal(("ON", 35), Power(cloud, "7001"));
+        Assert.Equal(("ON", 35), cloud.Power("7001"));
         Assert.Equal("0.35", driver.Value(Dimmer, "lightDimmer:level"));
     }
 
@@ -133,18 +133,18 @@ public class JobTests(Cloud cloud)
         {
             driver.Run(Fan, command);
             Assert.Equal(speed, (string?)cloud.Device("7004")["speed"]);
-            Assert.Equal(("ON", level), Power(cloud, "7004"));
+            Assert.Equal(("ON", level), cloud.Power("7004"));
         }
         driver.Run(Fan, "fanOff");
-        Assert.Equal(("OFF", 0), Power(cloud, "7004"));
+        Assert.Equal(("OFF", 0), cloud.Power("7004"));
         Assert.Equal(("Off", "icFanOff"), (driver.Value(Fan, "fanSpeedLabel"), driver.Value(Fan, "fanIcon")));
         driver.Run(Fan, "fanOn");
-        Assert.Equal(("ON", 100), Power(cloud, "7004"));
+        Assert.Equal(("ON", 100), cloud.Power("7004"));
         Assert.Equal(("Max", "icFanOn"), (driver.Value(Fan, "fanSpeedLabel"), driver.Value(Fan, "fanIcon")));
         driver.Run(Fan, "fanToggle");
         Assert.Equal("false", driver.Value(Fan, "fanIsOn"));
         driver.Run(Fan, "setFanIsOn", "true");
-        Assert.Equal(("ON", 100), Power(cloud, "7004"));
+        Assert.Equal(("ON", 100), cloud.Power("7004"));
     }
 
     [Fact]
@@ -154,9 +154,9 @@ public class JobTests(Cloud cloud)
 
         Assert.Contains("\"commandId\":\"fanSpeedHigh\"", driver.Value(Fan, "extension:uiDefinition"));
         driver.Run(Fan, "extension:doCommand", "fanSpeedHigh");
-        Assert.Equal(("ON", 75), Power(cloud, "7004"));
+        Assert.Equal(("ON", 75), cloud.Power("7004"));
         driver.Run(Fan, "extension:setPropertyValue", "fanIsOn", "false");
-        Assert.Equal(("OFF", 0), Power(cloud, "7004"));
+        Assert.Equal(("OFF", 0), cloud.Power("7004"));
         Assert.Equal("false", driver.Value(Fan, "fanIsOn"));
     }
 
@@ -168,7 +168,7 @@ public class JobTests(Cloud cloud)
 
         Assert.Equal("{4001: Good Morning, 4002: All Off}", driver.Value(Scenes, "scenes"));
         driver.Run(Scenes, "activateScene", "4001");
-        Assert.Equal(("ON", 80), Power(cloud, "7001"));
+        Assert.Equal(("ON", 80), cloud.Power("7001"));
         Assert.Equal("MEDIUM", (string?)cloud.Device("7004")["speed"]);
     }
 
@@ -301,11 +301,5 @@ public class JobTests(Cloud cloud)
         Thread.Sleep(2500);
         Assert.Equal(polls, cloud.CountRequests("/iotSwitches"));
         Assert.Equal(1, driver.CountLog("Leviton: Driver disconnected."));
-    }
-
-    internal static (string?, int) Power(Cloud cloud, string id)
-    {
-        var device = cloud.Device(id);
-        return ((string?)device["power"], (int)device["brightness"]!);
     }
 }

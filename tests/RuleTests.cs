@@ -18,17 +18,17 @@ public class RuleTests(Cloud cloud)
 
         // A full level while off is a tile toggle: the last level comes back, not 100%.
         driver.Run(Dimmer, "lightDimmer:setLevel", "1.0");
-        Assert.Equal(("ON", 30), JobTests.Power(cloud, "7001"));
+        Assert.Equal(("ON", 30), cloud.Power("7001"));
         Assert.Equal("0.3", driver.Value(Dimmer, "lightDimmer:level"));
 
         // The full level that follows light:on is an echo and is dropped.
         driver.Run(Dimmer, "light:off");
         driver.Run(Dimmer, "light:on");
         driver.Run(Dimmer, "lightDimmer:setLevel", "1.0");
-        Assert.Equal(("ON", 30), JobTests.Power(cloud, "7001"));
+        Assert.Equal(("ON", 30), cloud.Power("7001"));
 
         driver.Run(Dimmer, "lightDimmer:setLevel", "0.01");
-        Assert.Equal(("OFF", 30), JobTests.Power(cloud, "7001"));
+        Assert.Equal(("OFF", 30), cloud.Power("7001"));
         Assert.Equal("false", driver.Value(Dimmer, "light:isOn"));
     }
 

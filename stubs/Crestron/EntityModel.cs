@@ -206,14 +206,14 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
     public abstract class ExtensionCommandExecutor
     {
-        protected ExtensionCommandExecutor(Func<string, Action<object[]>> getCommand) { GetCommand = getCommand; }
+        private readonly Func<string, Action<object[]>> _getCommand;
 
-        protected Func<string, Action<object[]>> GetCommand { get; }
+        protected ExtensionCommandExecutor(Func<string, Action<object[]>> getCommand) { _getCommand = getCommand; }
 
         public abstract void Execute(object[] args);
 
         protected Action<object[]> Find(string id)
-            => GetCommand(id) ?? throw new ArgumentException($"Unknown extension command '{id}'.");
+            => _getCommand(id) ?? throw new ArgumentException($"Unknown extension command '{id}'.");
     }
 
     /// <summary>extension:doCommand — arguments: command id, then that command's arguments.</summary>
