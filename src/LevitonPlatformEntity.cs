@@ -58,6 +58,10 @@ namespace LevitonDecoraDriver
         private bool _initialized;
         private bool _isInitializing;
         private readonly object _initLock = new object();
+        // Held by a connect attempt and by discovery, so an abandoned attempt, a refresh and the
+        // poll thread never change the device and entity maps at the same time.
+        private readonly object _discoveryLock = new object();
+        private int _initGeneration;
         private CTimer _initTimer;
         private CTimer _retryTimer;
         private int _retryCount;
@@ -115,8 +119,11 @@ namespace LevitonDecoraDriver
             SetIsRefreshing(true);
             try
             {
-                Discover();
-                RegisterChildDevices();
+                lock (_discoveryLock)
+                {
+                    Discover();
+                    RegisterChildDevices();
+                }
             }
             catch (Exception ex)
             {
@@ -352,7 +359,8 @@ namespace LevitonDecoraDriver
 
             // Detach the pending timer before stopping it, so a callback that races with this
             // method never sees a half-replaced field. _isInitializing is cleared so the new
-            // attempt is not rejected as a duplicate of one being abandoned.
+            // attempt is not rejected as a duplicate of one being abandoned; the new generation
+            // makes that attempt stop at its next checkpoint.
             var pendingInitTimer = _initTimer;
             _initTimer = null;
             if (pendingInitTimer != null) { try { pendingInitTimer.Stop(); } catch { } }
@@ -360,6 +368,7 @@ namespace LevitonDecoraDriver
             lock (_initLock)
             {
                 _isInitializing = false;
+                _initGeneration++;
             }
 
             Log("Leviton: Scheduling cloud connection in 5 seconds...");
@@ -407,6 +416,9 @@ namespace LevitonDecoraDriver
 
             // Only one initialization runs at a time; the init timer, the retry timer and a
             // licence restore can all call this method, and later callers return without waiting.
+            // An attempt that a new configuration replaced still runs until its next checkpoint;
+            // the new one waits for it on the discovery lock.
+            int generation;
             lock (_initLock)
             {
                 if (_isInitializing)
@@ -415,8 +427,10 @@ namespace LevitonDecoraDriver
                     return;
                 }
                 _isInitializing = true;
+                generation = _initGeneration;
             }
 
+            System.Threading.Monitor.Enter(_discoveryLock);
             try
             {
                 string version = GetDriverVersion();
@@ -446,10 +460,10 @@ namespace LevitonDecoraDriver
                     EnableVerboseLogging = _verboseLogging
                 };
 
-                // Shutdown can be requested from another thread while the network calls below
-                // block, so the flag is re-checked between each long step to avoid registering
-                // devices after a disconnect.
-                if (_shutdownRequested)
+                // Shutdown can be requested, or this attempt replaced by a new configuration, from
+                // another thread while the network calls below block, so both are re-checked
+                // between each long step to avoid registering devices after a disconnect.
+                if (_shutdownRequested || generation != _initGeneration)
                 {
                     Log("Leviton: Shutdown requested, aborting init.");
                     return;
@@ -459,7 +473,7 @@ namespace LevitonDecoraDriver
                 _api.Connect(config);
                 Log("Leviton: Authentication successful. UserId=" + _auth.UserId);
 
-                if (_shutdownRequested)
+                if (_shutdownRequested || generation != _initGeneration)
                 {
                     Log("Leviton: Shutdown requested, aborting init.");
                     return;
@@ -468,7 +482,7 @@ namespace LevitonDecoraDriver
                 _residence = ResolveResidence();
                 Log("Leviton: Using residence '" + _residence.Name + "' (id=" + _residence.Id + ")");
 
-                if (_shutdownRequested)
+                if (_shutdownRequested || generation != _initGeneration)
                 {
                     Log("Leviton: Shutdown requested, aborting init.");
                     return;
@@ -476,7 +490,7 @@ namespace LevitonDecoraDriver
 
                 Discover();
 
-                if (_shutdownRequested)
+                if (_shutdownRequested || generation != _initGeneration)
                 {
                     Log("Leviton: Shutdown requested, aborting init.");
                     return;
@@ -489,8 +503,10 @@ namespace LevitonDecoraDriver
                 else
                 {
                     Log($"Leviton: Registering {_devices.Count} child entities...");
-                    RegisterChildDevices();
                 }
+                // Registration runs without devices too, so the scene controller is registered
+                // and the driver counts as initialized.
+                RegisterChildDevices();
 
                 // Polling starts even when no devices were found, so devices that appear later
                 // still produce state changes.
@@ -502,9 +518,10 @@ namespace LevitonDecoraDriver
             }
             catch (Exception ex)
             {
-                // A failure caused by the session being invalidated during shutdown is expected,
-                // so it is not logged as an error and no retry is scheduled.
-                if (_shutdownRequested)
+                // A failure caused by the session being invalidated during shutdown, or of an
+                // attempt that a new one replaced, is expected, so it is not logged as an error
+                // and no retry is scheduled.
+                if (_shutdownRequested || generation != _initGeneration)
                 {
                     Log("Leviton: Init aborted due to shutdown.");
                     return;
@@ -519,11 +536,13 @@ namespace LevitonDecoraDriver
             finally
             {
                 // Cleared in finally so an exception or an early abort never leaves future
-                // attempts locked out.
+                // attempts locked out. An abandoned attempt leaves the flag to the one that replaced it.
                 lock (_initLock)
                 {
-                    _isInitializing = false;
+                    if (generation == _initGeneration)
+                        _isInitializing = false;
                 }
+                System.Threading.Monitor.Exit(_discoveryLock);
             }
         }
 
@@ -888,36 +907,40 @@ namespace LevitonDecoraDriver
         /// </summary>
         private void OnDeviceStateChanged(LevitonIotSwitch device)
         {
-            // Update baseline for this device.
-            if (_devices.ContainsKey(device.Id))
-                _devices[device.Id] = device;
-
-            // Dispatch typed update to the correct child entity
-            if (_childEntities.TryGetValue(device.Id, out var entity))
+            // The maps are shared with discovery, which a refresh runs on another thread.
+            lock (_discoveryLock)
             {
-                if (entity is LevitonLightEntity lightEntity)
+                // Update baseline for this device.
+                if (_devices.ContainsKey(device.Id))
+                    _devices[device.Id] = device;
+
+                // Dispatch typed update to the correct child entity
+                if (_childEntities.TryGetValue(device.Id, out var entity))
                 {
-                    LogVerbose("Leviton: Poll dispatch → LightEntity '" + device.Id + "' ('" + device.Name + "')");
-                    lightEntity.UpdateFromPoll(device);
-                }
-                else if (entity is LevitonFanEntity fanEntity)
-                {
-                    LogVerbose("Leviton: Poll dispatch → FanEntity '" + device.Id + "' ('" + device.Name + "')");
-                    fanEntity.UpdateFromPoll(device);
-                }
-                else if (entity is LevitonSwitchEntity switchEntity)
-                {
-                    LogVerbose("Leviton: Poll dispatch → SwitchEntity '" + device.Id + "' ('" + device.Name + "')");
-                    switchEntity.UpdateFromPoll(device);
+                    if (entity is LevitonLightEntity lightEntity)
+                    {
+                        LogVerbose("Leviton: Poll dispatch → LightEntity '" + device.Id + "' ('" + device.Name + "')");
+                        lightEntity.UpdateFromPoll(device);
+                    }
+                    else if (entity is LevitonFanEntity fanEntity)
+                    {
+                        LogVerbose("Leviton: Poll dispatch → FanEntity '" + device.Id + "' ('" + device.Name + "')");
+                        fanEntity.UpdateFromPoll(device);
+                    }
+                    else if (entity is LevitonSwitchEntity switchEntity)
+                    {
+                        LogVerbose("Leviton: Poll dispatch → SwitchEntity '" + device.Id + "' ('" + device.Name + "')");
+                        switchEntity.UpdateFromPoll(device);
+                    }
+                    else
+                    {
+                        Log("Leviton: Poll change for " + device.Id + " ('" + device.Name + "') — entity type '" + entity.GetType().Name + "' not handled!");
+                    }
                 }
                 else
                 {
-                    Log("Leviton: Poll change for " + device.Id + " ('" + device.Name + "') — entity type '" + entity.GetType().Name + "' not handled!");
+                    Log("Leviton: Poll change for " + device.Id + " ('" + device.Name + "') but no child entity found.");
                 }
-            }
-            else
-            {
-                Log("Leviton: Poll change for " + device.Id + " ('" + device.Name + "') but no child entity found.");
             }
         }
 
@@ -1089,7 +1112,7 @@ namespace LevitonDecoraDriver
             if (e.IsLicensed && !wasLicensed && !string.IsNullOrEmpty(_username))
             {
                 Log("[License] License restored — restarting Leviton connection.");
-                if (_poller != null) { _poller.StopNonBlocking(); _poller = null; }
+                if (_poller != null) { _poller.DeviceStateChanged -= OnDeviceStateChanged; _poller.StopNonBlocking(); _poller = null; }
                 StartInitialization();
             }
         }
