@@ -57,12 +57,14 @@ namespace LevitonDecoraDriver
                     throw new LevitonAuthException(
                         $"Authentication failed: HTTP {response.StatusCode} - {response.Body}");
 
-                _session = JsonHelper.Deserialize<LevitonLoginResponse>(response.Body);
-                if (_session == null)
+                // The new session is built in a local and published last, so an InvalidateSession
+                // from another thread during the login never leaves it half-read.
+                var session = JsonHelper.Deserialize<LevitonLoginResponse>(response.Body);
+                if (session == null)
                     throw new LevitonAuthException("Login response was empty or malformed.");
 
                 // Parse expiry timestamp
-                if (!DateTime.TryParse(_session.Created,
+                if (!DateTime.TryParse(session.Created,
                         CultureInfo.InvariantCulture,
                         DateTimeStyles.RoundtripKind,
                         out DateTime createdUtc))
@@ -72,10 +74,11 @@ namespace LevitonDecoraDriver
                 // Created. An unparseable Created counts from now. A TTL under 300 seconds yields
                 // an expiry already past, so each Authenticate logs in again.
                 _sessionExpiry = createdUtc
-                    .AddSeconds(_session.TimeToLiveSeconds)
+                    .AddSeconds(session.TimeToLiveSeconds)
                     .Subtract(TokenRefreshBuffer);
 
-                return _session;
+                _session = session;
+                return session;
             }
         }
 
