@@ -321,11 +321,8 @@ namespace LevitonDecoraDriver
             // the recall speed untouched.
             if (!CanControl(on ? "FanOn" : "FanOff")) return;
 
-            // IsOn is set before the API call and stays set even if SetFanSpeed throws; the catch
-            // below then leaves FanIsOn, FanSpeed and the label stale until the next poll corrects
-            // them.
-            IsOn = on;
-
+            // IsOn is set only after the API call succeeds, so a failed call leaves it matching
+            // the device and the published properties, and a later toggle goes the right way.
             try
             {
                 if (on)
@@ -346,6 +343,7 @@ namespace LevitonDecoraDriver
                     Brightness = 0.0;
                 }
 
+                IsOn          = on;
                 FanIsOn       = IsOn;
                 FanSpeed      = _fanSpeed;
                 FanSpeedLabel = SpeedToLabel(_fanSpeed);

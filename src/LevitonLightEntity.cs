@@ -245,9 +245,8 @@ namespace LevitonDecoraDriver
             if (!CanControl(on ? "LightOn" : "LightOff"))
                 return;
 
-            // IsOn takes the new value before the API call. If the call throws, IsOn keeps that
-            // value, but the notifications below are never sent.
-            IsOn = on;
+            // IsOn takes the new value only after the API call. If the call throws, IsOn and the
+            // level keep their previous values and no notification is sent.
             try
             {
                 if (on && _supportsDimming)
@@ -284,6 +283,7 @@ namespace LevitonDecoraDriver
                 // Update entity brightness to match new power state.
                 // ON: restore _lastBrightness so tile feedback LEVEL subscriptions fire.
                 // OFF: set to 0 (entity-level display only; device keeps _lastBrightness).
+                IsOn = on;
                 Brightness = on
                     ? (_lastBrightness > 0.001 ? _lastBrightness : 1.0)
                     : 0.0;
