@@ -72,14 +72,13 @@ public class JobTests(Cloud cloud)
         since = driver.Log.Count;
         using var held = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
-        var stall = Task.Run(() => cloud.Server.Update(_ => { held.Set(); release.Wait(); return 0; }));
+        _ = Task.Run(() => cloud.Server.Update(_ => { held.Set(); release.Wait(); return 0; }));
         held.Wait();
         driver.Apply("Settings", ("PollingInterval", "600"));
         driver.WaitForLog("Leviton: Authenticating...", since);
         driver.Apply("Settings", ("PollingInterval", "601"));
         Thread.Sleep(6000);
         release.Set();
-        stall.Wait();
         driver.WaitForLog("Leviton: Connected —", since);
         Thread.Sleep(1000);
         Assert.Equal(1, driver.CountLog("Leviton: Connected —", since));
