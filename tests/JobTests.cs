@@ -74,11 +74,14 @@ public class JobTests(Cloud cloud)
         using var release = new ManualResetEventSlim();
         _ = Task.Run(() => cloud.Server.Update(_ => { held.Set(); release.Wait(); return 0; }));
         held.Wait();
-        driver.Apply("Settings", ("PollingInterval", "600"));
-        driver.WaitForLog("Leviton: Authenticating...", since);
-        driver.Apply("Settings", ("PollingInterval", "601"));
-        Thread.Sleep(6000);
-        release.Set();
+        try
+        {
+            driver.Apply("Settings", ("PollingInterval", "600"));
+            driver.WaitForLog("Leviton: Authenticating...", since);
+            driver.Apply("Settings", ("PollingInterval", "601"));
+            Thread.Sleep(6000);
+        }
+        finally { release.Set(); }
         driver.WaitForLog("Leviton: Connected —", since);
         Thread.Sleep(1000);
         Assert.Equal(1, driver.CountLog("Leviton: Connected —", since));
