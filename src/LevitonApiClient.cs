@@ -75,7 +75,7 @@ namespace LevitonDecoraDriver
             var residences = new List<LevitonResidence>();
             // Keyed by residence id across direct and account lookups, so a residence reached both
             // ways is listed once.
-            var seen = new System.Collections.Generic.HashSet<string>();
+            var seen = new HashSet<string>();
 
             foreach (var perm in permissions)
             {
@@ -221,7 +221,7 @@ namespace LevitonDecoraDriver
         public List<LevitonScene> GetScenes(string residenceId)
         {
             var aggregate = new List<LevitonScene>();
-            var seen = new System.Collections.Generic.HashSet<string>();
+            var seen = new HashSet<string>();
 
             // Room scenes are queried only if this adds no scene with a usable id.
             TryAddScenes(aggregate, seen,
@@ -254,7 +254,7 @@ namespace LevitonDecoraDriver
         /// seen.
         /// </summary>
         private void TryAddScenes(List<LevitonScene> aggregate,
-                                  System.Collections.Generic.HashSet<string> seen,
+                                  HashSet<string> seen,
                                   string path, string source)
         {
             try
@@ -384,7 +384,7 @@ namespace LevitonDecoraDriver
             // legacy endpoint. Only a legacy failure reaches the caller, wrapping that exception.
             try
             {
-                DoPost($"/ResidentialActivities/execute", body);
+                DoPost("/ResidentialActivities/execute", body);
                 return;
             }
             catch (Exception ex)
@@ -394,7 +394,7 @@ namespace LevitonDecoraDriver
 
             try
             {
-                DoPost($"/ResidentialScenes/execute", body);
+                DoPost("/ResidentialScenes/execute", body);
             }
             catch (Exception ex)
             {
