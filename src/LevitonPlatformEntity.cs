@@ -89,7 +89,7 @@ namespace LevitonDecoraDriver
             var configControllerArgs = DataDrivenConfigurationControllerArgs.FromResources(args, resources, ControllerId);
             ConfigurationController = new DelegateDataDrivenConfigurationController(
                 configControllerArgs,
-                (DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc)ApplyConfigurationItems,
+                ApplyConfigurationItems,
                 null,
                 null);
 
