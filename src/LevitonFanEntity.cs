@@ -100,7 +100,7 @@ namespace LevitonDecoraDriver
             _lastActiveSpeed = (IsOn && _fanSpeed != "OFF") ? _fanSpeed : "MEDIUM";
             // Brightness is recomputed from the preset rather than copied from the device, so a
             // device value of 40 is stored as 0.50.
-            Brightness   = IsOn ? SpeedToLevel(_fanSpeed) : 0.0;
+            Brightness   = IsOn ? SpeedToLevel(_fanSpeed) : FanOff;
             FanIsOn      = IsOn;
             FanSpeed     = _fanSpeed;
             FanSpeedLabel = SpeedToLabel(_fanSpeed);
@@ -282,7 +282,7 @@ namespace LevitonDecoraDriver
             bool speedChanged = _fanSpeed != newSpeed;
             bool anyChanged   = isOnChanged || speedChanged;
 
-            double newLevel = newIsOn ? SpeedToLevel(newSpeed) : 0.0;
+            double newLevel = newIsOn ? SpeedToLevel(newSpeed) : FanOff;
 
             // Fields are assigned even when nothing changed, so the label and icon always match
             // the latest poll, but properties are only pushed when power or speed differs.
@@ -340,7 +340,7 @@ namespace LevitonDecoraDriver
                     _log?.Invoke($"Leviton: Fan power OFF '{_levitonDeviceId}' — lastActiveSpeed preserved={_lastActiveSpeed}");
                     _api.SetFanSpeed(_levitonDeviceId, "OFF");
                     _fanSpeed  = "OFF";
-                    Brightness = 0.0;
+                    Brightness = FanOff;
                 }
 
                 IsOn          = on;
