@@ -357,7 +357,7 @@ namespace LevitonDecoraDriver
             // Round to nearest 5% to match the Raise/Lower button step
             int apiLevel = (int)(Math.Round(level / DimmerStep) * DimmerStep * 100);
             apiLevel = Math.Min(Math.Max(apiLevel, 0), 100);
-            double smoothLevel = apiLevel / 100.0;
+            double snappedLevel = apiLevel / 100.0;
 
             // Suppress stale "full ON" echo left over from light:on handler
             if (_suppressNextFullBrightness && apiLevel == 100)
@@ -399,14 +399,14 @@ namespace LevitonDecoraDriver
             {
                 _log?.Invoke($"Leviton: SetBrightnessLevel({level:F3}) — ON for '{_levitonDeviceId}' — apiLevel={apiLevel} _lastBrightness was {_lastBrightness:F3}");
                 IsOn = true;
-                Brightness = smoothLevel;
+                Brightness = snappedLevel;
                 // Only non-zero snapped levels reach this line, so _lastBrightness never becomes 0
                 // through this path.
-                _lastBrightness = smoothLevel;  // track for future recall
+                _lastBrightness = snappedLevel;  // track for future recall
                 using (PropertyChangeTracker.StartBatchedUpdate(false))
                 {
                     SafeNotify("light:isOn", new DriverEntityValue(true));
-                    SafeNotify("lightDimmer:level", new DriverEntityValue(smoothLevel));
+                    SafeNotify("lightDimmer:level", new DriverEntityValue(snappedLevel));
                 }
                 try
                 {
